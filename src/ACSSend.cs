@@ -183,9 +183,7 @@ namespace ACSSend
                     continue;
                 }
 
-                // The optional quotes are not stripped reliably: the greedy (.*) also captures a
-                // trailing quote, so -file="a.txt" yields a.txt" as the path.
-                matchFile = Regex.Match(arg, @"-file=""?(.*)""?$", RegexOptions.IgnoreCase);
+                matchFile = Regex.Match(arg, @"-file=""?(.*?)""?$", RegexOptions.IgnoreCase);
                 if (matchFile.Success == true)
                 {
                     commandFilePath = matchFile.Groups[1].Value;
