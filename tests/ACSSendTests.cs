@@ -10,15 +10,16 @@ public class ACSSendTests
     private static readonly string Bin = AppContext.BaseDirectory;
     private static readonly string Send = "dotnet " + Bin + "ACSSend.dll ";
 
-    // The ACS drive stand-in on the serial link COM3 in a new folder, through socat.
+    // The ACS drive stand-in, or another program, on the serial link COM3 in a new folder, through socat.
     private sealed class Drive : IDisposable
     {
         public readonly string Dir = Directory.CreateTempSubdirectory().FullName;
         private readonly Process socat;
 
-        public Drive()
+        public Drive(string program = null)
         {
-            socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=COM3,raw,echo=0 EXEC:\"dotnet " + Bin + "ACSDrive.dll\"") { WorkingDirectory = Dir });
+            program ??= "dotnet " + Bin + "ACSDrive.dll";
+            socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=COM3,raw,echo=0 EXEC:\"" + program + "\"") { WorkingDirectory = Dir });
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(Dir, "COM3")); i++)
             {
                 Thread.Sleep(100);
@@ -63,6 +64,14 @@ public class ACSSendTests
         string output = Run(Send + "-port=9 -baud=19200 -wait=0 ?DRVMDL", Directory.CreateTempSubdirectory().FullName);
         Assert.Contains("'COM9'", output);
         Assert.Contains("Unable to connect to ACS drive on port COM9 at 19200 baud", output);
+    }
+
+    [Fact]
+    public void SilentPortCannotConnect()
+    {
+        using Drive silent = new Drive("sleep 60");
+        string output = Run(Send + "-port=3 -wait=0 ?X", silent.Dir);
+        Assert.Equal("No reply on port COM3 at 9600 baud\nUnable to connect to COM3 at 9600\nUnable to connect to ACS drive on port COM3 at 9600 baud\n", output);
     }
 
     [Fact]
