@@ -157,9 +157,7 @@ namespace ACSSend
                     continue;
                 }
 
-                // Unanchored match: any argument containing "-scan" anywhere, including a drive
-                // command, is taken as this switch while still in the switch prefix.
-                matchScan = Regex.Match(arg, @"-scan", RegexOptions.IgnoreCase);
+                matchScan = Regex.Match(arg, @"^-scan$", RegexOptions.IgnoreCase);
                 if (matchScan.Success == true)
                 {
                     scanDrive = true;
@@ -167,7 +165,7 @@ namespace ACSSend
                     continue;
                 }
 
-                matchReset = Regex.Match(arg, @"-reset", RegexOptions.IgnoreCase);
+                matchReset = Regex.Match(arg, @"^-reset$", RegexOptions.IgnoreCase);
                 if (matchReset.Success == true)
                 {
                     resetDrive = true;
