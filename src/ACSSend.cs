@@ -120,7 +120,7 @@ namespace ACSSend
         {
             Match matchBaud;
             Match matchPort;
-            Match matchPortNoTag;
+            Match matchPortWithTag;
             Match matchScan;
             Match matchReset;
             Match matchWait;
@@ -149,10 +149,10 @@ namespace ACSSend
 
                 // Only reached for "-port=COM<n>" values, since the pattern above accepts digits
                 // and dashes only; both forms yield the same "COM<n>" name.
-                matchPortNoTag = Regex.Match(arg, @"-port=COM([0-9\-]+)$", RegexOptions.IgnoreCase);
-                if (matchPortNoTag.Success == true)
+                matchPortWithTag = Regex.Match(arg, @"-port=COM([0-9\-]+)$", RegexOptions.IgnoreCase);
+                if (matchPortWithTag.Success == true)
                 {
-                    acsApi.PortName = "COM" + matchPortNoTag.Groups[1].Value;
+                    acsApi.PortName = "COM" + matchPortWithTag.Groups[1].Value;
                     cmdArgsFound++;
                     continue;
                 }
